@@ -35,19 +35,7 @@ namespace AcceleratorAWSAdapter
         {
             int clientIdForRequest = 0;
 
-            DirectaApi dApi;
-            // A non-empty DapiUser switches to basic authentication with the stored password
-            // decrypted; an empty one falls back to anonymous access.
-            if (ConfigurationManager.AppSettings["DapiUser"].Length > 0)
-            {
-                Security DapiSecurity = new Security();
-                dApi = DirectaApi.CreateUsingBasicAuthentication(directaApiUrl, ConfigurationManager.AppSettings["DapiUser"], DapiSecurity.Decrypt(ConfigurationManager.AppSettings["DapiPassword"], "ENCRYPTION_KEY_PLACEHOLDER", false));
-
-            }
-            else
-            {
-                dApi = DirectaApi.CreateUsingAnonymousAuthentication(directaApiUrl);
-            }
+            DirectaApi dApi = connectToPortal(directaApiUrl);
 
             var request = dApi.GetRequest(requestId);
             // Client requests read client-level settings, so the client id must be known before
@@ -160,6 +148,26 @@ namespace AcceleratorAWSAdapter
                         break;
                 }
             }
+        }
+        /// <summary>
+        /// Connects to the portal API, as the user saved in web.config when there is one.
+        /// </summary>
+        public DirectaApi connectToPortal(string directaApiUrl)
+        {
+            DirectaApi dApi;
+            // A non-empty DapiUser switches to basic authentication with the stored password
+            // decrypted; an empty one falls back to anonymous access.
+            if (ConfigurationManager.AppSettings["DapiUser"].Length > 0)
+            {
+                Security DapiSecurity = new Security();
+                dApi = DirectaApi.CreateUsingBasicAuthentication(directaApiUrl, ConfigurationManager.AppSettings["DapiUser"], DapiSecurity.Decrypt(ConfigurationManager.AppSettings["DapiPassword"], "ENCRYPTION_KEY_PLACEHOLDER", false));
+
+            }
+            else
+            {
+                dApi = DirectaApi.CreateUsingAnonymousAuthentication(directaApiUrl);
+            }
+            return dApi;
         }
         /// <summary>
         /// Returns the client-level value for client requests and the global value otherwise.
