@@ -41,7 +41,7 @@ namespace AcceleratorAWSAdapter
         /// </summary>
         public string GenerateListBoxData(XmlDocument requestDoc)
         {
-            GetCaptions(requestDoc);
+            GetCaptions(requestDoc); // an unknown list fails before any call
             int.TryParse(GetValue(requestDoc, "ClientId"), out int clientId);
             AcceleratorAWSAdapterBusinessObjects businessObjects = new AcceleratorAWSAdapterBusinessObjects();
             DirectaApi dApi = businessObjects.connectToPortal(GetValue(requestDoc, "ApiUrl"));
