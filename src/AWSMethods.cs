@@ -76,7 +76,7 @@ namespace AcceleratorAWSAdapter
             RebootRequest.InstanceId.Add(instanceId);
             RebootInstancesResponse RebootResponse = ec2.RebootInstances(RebootRequest);
             // Returns the AWS request id of the call, not a state.
-            return RebootResponse.ResponseMetadata.RequestId[0].ToString();
+            return RebootResponse.ResponseMetadata.RequestId;
         }
 
         public string StopInstance(string instanceId)
@@ -85,7 +85,7 @@ namespace AcceleratorAWSAdapter
             StopInstancesRequest StopRequest = new StopInstancesRequest();
             StopRequest.InstanceId.Add(instanceId);
             StopInstancesResponse StopResponse = ec2.StopInstances(StopRequest);
-            return StopResponse.ResponseMetadata.RequestId[0].ToString();
+            return StopResponse.ResponseMetadata.RequestId;
         }
 
         public string StartInstance(string instanceId)
@@ -94,7 +94,7 @@ namespace AcceleratorAWSAdapter
             StartInstancesRequest StartRequest = new StartInstancesRequest();
             StartRequest.InstanceId.Add(instanceId);
             StartInstancesResponse StartResponse = ec2.StartInstances(StartRequest);
-            return StartResponse.ResponseMetadata.RequestId[0].ToString();
+            return StartResponse.ResponseMetadata.RequestId;
         }
 
         public string TerminateInstance(string instanceId)
@@ -103,7 +103,7 @@ namespace AcceleratorAWSAdapter
             TerminateInstancesRequest TerminateRequest = new TerminateInstancesRequest();
             TerminateRequest.InstanceId.Add(instanceId);
             TerminateInstancesResponse TerminateResponse = ec2.TerminateInstances(TerminateRequest);
-            return TerminateResponse.ResponseMetadata.RequestId[0].ToString();
+            return TerminateResponse.ResponseMetadata.RequestId;
         }
 
         public XmlDocument ListInstances()

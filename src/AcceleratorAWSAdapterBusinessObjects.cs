@@ -46,7 +46,7 @@ namespace AcceleratorAWSAdapter
                 clientIdForRequest = request.Client.Id;
             }
 
-            // These static values are shared by every later AWS call in the process, so they must
+            // These per-thread values are read by every later AWS call of the request, so they must
             // be set before AWSMethods creates a client.
             Globals.awsEndpoint = getIntegrationSetting(dApi, "AmazonWS", "AmazonWSEndpoint", isClientRequest, clientIdForRequest);
             Globals.awsAccessKey = getIntegrationSetting(dApi, "AmazonWS", "AmazonWSAccessKey", isClientRequest, clientIdForRequest);

@@ -3,15 +3,14 @@ using System;
 namespace AcceleratorAWSAdapter
 {
     /// <summary>
-    /// Process-wide settings; concurrent requests for different clients overwrite each other's
-    /// values.
+    /// Settings of the request that the thread serves: concurrent requests keep their own.
     /// </summary>
     public class Globals
     {
-        public static String awsEndpoint;
-        public static String awsAccessKey;
-        public static String awsSecretKey;
-        public static String imageOwnerFilter;
-        public static String useStaticImageList;
+        [ThreadStatic] public static String awsEndpoint;
+        [ThreadStatic] public static String awsAccessKey;
+        [ThreadStatic] public static String awsSecretKey;
+        [ThreadStatic] public static String imageOwnerFilter;
+        [ThreadStatic] public static String useStaticImageList;
     }
 }

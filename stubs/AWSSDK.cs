@@ -145,7 +145,7 @@ namespace Amazon.EC2
 
         private static ResponseMetadata Map(global::Amazon.Runtime.ResponseMetadata metadata)
         {
-            return new ResponseMetadata { RequestId = new List<string> { metadata.RequestId } };
+            return new ResponseMetadata { RequestId = metadata.RequestId };
         }
 
         private static Reservation Map(M.Reservation reservation)
@@ -204,7 +204,7 @@ namespace Amazon.EC2.Model
             return writer.ToString();
         }
     }
-    public class ResponseMetadata { [XmlElement] public List<string> RequestId; }
+    public class ResponseMetadata { public string RequestId; }
     public class RebootInstancesResponse : Response { }
     public class StopInstancesResponse : Response { }
     public class StartInstancesResponse : Response { }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using AcceleratorAWSAdapter;
 using Biomni.Directa.Sdk.V1;
@@ -124,6 +125,13 @@ public class JobTests
         Assert.Equal("web-1", instance.Tags.Single(t => t.Key == "Name").Value);
         Assert.Equal(groupId, instance.SecurityGroups[0].GroupId);
         Assert.Equal("enabled", instance.Monitoring.State.Value);
+
+        // Requests served at once keep their own settings; the other portal's EC2 is closed.
+        for (int id = 2; id < 32; id++) AddCreateRequest(id, null, "web");
+        string other = portalFile + "2";
+        File.WriteAllText(other, File.ReadAllText(portalFile).Replace(":5000", ":1"));
+        Parallel.ForEach(new[] { portalFile, other }, portal => { for (int id = 2; id < 32; id++) new AcceleratorAWSAdapterBusinessObjects().ProcessFulfilmentHook(portal, id); });
+        Assert.Equal(new[] { 31, 1 }, new[] { portalFile, other }.Select(p => XDocument.Load(p).Descendants("Field").Count(f => f.Value.StartsWith("i-"))));
     }
 
     [Fact]
