@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using Amazon.EC2.Model;
 using Amazon.EC2;
-using Amazon.S3;
 using Amazon;
-using Amazon.AutoScaling;
-using Amazon.CloudWatch;
-using Amazon.EC2.Exception;
 using System.Xml;
 
 

@@ -4,15 +4,9 @@ using Biomni.Directa.Sdk.V1;
 using Biomni.Directa.Sdk.V1.Request;
 using Biomni.Directa.Sdk.V1.Services;
 using Amazon.EC2;
-using Amazon.S3;
 using Amazon;
-using Amazon.AutoScaling;
-using Amazon.CloudWatch;
-using Amazon.EC2.Exception;
 using Amazon.EC2.Model;
 using System.Xml;
-using System.Data.Odbc;
-using System.Data.OleDb;
 using System.Configuration;
 using System.Web;
 

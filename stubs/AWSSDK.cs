@@ -22,12 +22,6 @@ namespace Amazon
     }
 }
 
-// Namespaces that src/ names in a using but calls nothing in.
-namespace Amazon.S3 { internal class Unused { } }
-namespace Amazon.AutoScaling { internal class Unused { } }
-namespace Amazon.CloudWatch { internal class Unused { } }
-namespace Amazon.EC2.Exception { internal class Unused { } }
-
 namespace Amazon.EC2
 {
     public class AmazonEC2Config
