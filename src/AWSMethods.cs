@@ -135,7 +135,6 @@ namespace AcceleratorAWSAdapter
         /// </summary>
         public string CreateSnapshot(string instanceId, string snapshotDescription)
         {
-            XmlDocument responseXml = new XmlDocument();
             AmazonEC2 ec2 = CreateClient();
             var diskFilter = new List<Filter> { new Filter { Name = "instance-id", Value = new List<string> { instanceId } } };
             DescribeInstancesRequest DiskRequest = new DescribeInstancesRequest();
@@ -153,7 +152,7 @@ namespace AcceleratorAWSAdapter
             DescribeSnapshotsRequest SnapshotDescribeRequest = new DescribeSnapshotsRequest();
             var snapshotFilter = new List<Filter> { new Filter { Name = "snapshot-id", Value = new List<string> { snapshotId } } };
             SnapshotDescribeRequest.Filter = snapshotFilter;
-            DescribeSnapshotsResponse snapshotDescribe = ec2.DescribeSnapshots(SnapshotDescribeRequest);
+            ec2.DescribeSnapshots(SnapshotDescribeRequest);
 
             return snapshotId;
         }

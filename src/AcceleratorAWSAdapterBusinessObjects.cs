@@ -49,9 +49,7 @@ namespace AcceleratorAWSAdapter
             string manageReqType = getIntegrationSetting(dApi, "AmazonWS", "Manage-ReqType", isClientRequest, clientIdForRequest);
 
             AWSMethods aws = new AWSMethods();
-            System.Collections.Specialized.NameValueCollection customConfig = ConfigurationManager.AppSettings;
             helper hp = new helper();
-            XmlHelper xmlHelper = new XmlHelper();
 
             // A request type can match both the create and the manage code; the two checks are
             // independent, not else-if.

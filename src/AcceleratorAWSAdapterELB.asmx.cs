@@ -19,7 +19,6 @@ namespace AcceleratorAWSAdapter
         {
             hp.writeTrace("Received", xml);
             ExternalListBoxMethods elbmethods = new ExternalListBoxMethods();
-            XmlHelper xmlHelper = new XmlHelper();
             System.Xml.XmlDocument requestDoc = new System.Xml.XmlDocument();
 
             // A null resolver stops the parser fetching external entities or DTDs named in the
@@ -35,7 +34,6 @@ namespace AcceleratorAWSAdapter
         {
             hp.writeTrace("Received", xml);
             ExternalListBoxMethods elbmethods = new ExternalListBoxMethods();
-            XmlHelper xmlHelper = new XmlHelper();
             System.Xml.XmlDocument requestDoc = new System.Xml.XmlDocument();
 
             requestDoc.XmlResolver = null;
@@ -48,7 +46,6 @@ namespace AcceleratorAWSAdapter
         {
             hp.writeTrace("Received", xml);
             ExternalListBoxMethods elbmethods = new ExternalListBoxMethods();
-            XmlHelper xmlHelper = new XmlHelper();
             System.Xml.XmlDocument requestDoc = new System.Xml.XmlDocument();
 
             requestDoc.XmlResolver = null;
