@@ -206,9 +206,9 @@ namespace AcceleratorAWSAdapter
             DescribeImagesRequest describeImagesRequest = new DescribeImagesRequest();
             describeImagesRequest.Owner = listImageOwners;
 
-            DescribeImagesResponse describeSample2Response = ec2.DescribeImages(describeImagesRequest);
+            DescribeImagesResponse describeImagesResponse = ec2.DescribeImages(describeImagesRequest);
             
-            responseXml.LoadXml(describeSample2Response.ToXML());
+            responseXml.LoadXml(describeImagesResponse.ToXML());
 
             return responseXml;
         }

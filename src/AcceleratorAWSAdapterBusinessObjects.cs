@@ -55,10 +55,10 @@ namespace AcceleratorAWSAdapter
             // independent, not else-if.
             if (request.RequestType.Code == createReqType)
             {
-                string sserverId = dApi.GetRequestHeaderFieldValue(requestId, getIntegrationSetting(dApi, "AmazonWS", "Create-ServerInstanceId", isClientRequest, clientIdForRequest));
+                string serverInstanceId = dApi.GetRequestHeaderFieldValue(requestId, getIntegrationSetting(dApi, "AmazonWS", "Create-ServerInstanceId", isClientRequest, clientIdForRequest));
                 // An empty instance id field means no server has been launched yet; any value
                 // means this call only refreshes status, DNS and IP.
-                if (sserverId.Length == 0)
+                if (serverInstanceId.Length == 0)
                 {
                     string serverType = hp.getUDFFromXml(dApi.GetRequestHeaderFieldValue(requestId, getIntegrationSetting(dApi, "AmazonWS", "Create-ServerType", isClientRequest, clientIdForRequest)), "ID");
                     string serverName = dApi.GetRequestHeaderFieldValue(requestId, getIntegrationSetting(dApi, "AmazonWS", "Create-ServerName", isClientRequest, clientIdForRequest));
